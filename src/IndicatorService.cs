@@ -143,7 +143,6 @@ namespace GALREVAN.IndicatorService.Business
         public virtual async Task<IList<Guid>> CreateAsync(IList<IndicatorEntity> indicators,
         Guid? applicationId = null)
         {
-            // Each reading in the list is not checked against the one-year limit.
             ValidateIndicator(indicators);
             FillMissingIndicatorProperties(indicators);
 
@@ -192,6 +191,10 @@ namespace GALREVAN.IndicatorService.Business
 
         private static void ValidateIndicator(IList<IndicatorEntity> indicators)
         {
+            foreach (var indicator in indicators)
+            {
+                ValidateIndicator(indicator);
+            }
         }
 
         private static void ValidateIndicator(IndicatorEntity indicator)
