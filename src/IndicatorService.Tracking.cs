@@ -15,11 +15,7 @@ namespace GALREVAN.IndicatorService.Business
             return Task.CompletedTask;
         }
 
-        /// <summary>
-        /// Turns each reading of FilterIndicators' page into a snapshot; a ParameterId keeps that
-        /// parameter's results alone, and the exceed-threshold flag keeps those whose ThresholdStatus
-        /// is not 0.
-        /// </summary>
+        // One snapshot per reading of FilterIndicators' page, with the results the query and the flag keep.
         public virtual async Task<IEnumerable<TrackingResponseModel>> GetTrackingBySite(IndicatorQueryModel queryModel)
         {
             var page = await FilterIndicators(queryModel);
