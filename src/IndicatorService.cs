@@ -212,7 +212,7 @@ namespace GALREVAN.IndicatorService.Business
         }
         private string BuildMasterIndexName()
         {
-            return $"{_indicatorDbSettings.BuildIndexName().ToLower()}" + $"_*";
+            return $"{_indicatorDbSettings.BuildIndexName().ToLower()}_*";
         }
         #endregion
     }
