@@ -93,7 +93,7 @@ namespace GALREVAN.IndicatorService.Business
 
             // Searches every daily index through the wildcard name, so readings from any day are
             // found.
-            var searchDescriptor = new SearchRequest<IndicatorEntity>(BuildMasterIndexName())
+            var searchRequest = new SearchRequest<IndicatorEntity>(BuildMasterIndexName())
             {
                 Query = new BoolQuery
                 {
@@ -113,7 +113,7 @@ namespace GALREVAN.IndicatorService.Business
                 }
             };
 
-            return await client.GetPagedAsync(searchDescriptor, model);
+            return await client.GetPagedAsync(searchRequest, model);
         }
 
         /// <summary>
